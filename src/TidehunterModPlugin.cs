@@ -5,9 +5,109 @@ using RoR2;
 using UnityEngine;
 using UnityEngine.Networking;
 using System.Collections.Generic;
+using BepInEx.Logging;
+using R2API;
+using UnityEngine.AddressableAssets;
 
 namespace TidehunterMod
 {
+    /// <summary>
+    /// The plug-in that the loader creates. Awake binds the config, patches the game and builds and registers the
+    /// survivor from a copy of the Commando body.
+    /// </summary>
+    [BepInPlugin(Guid, "Tidehunter", "1.0.0")]
+    public sealed class TidehunterPlugin : BaseUnityPlugin
+    {
+        internal const string Guid = "com.tidehuntermod.tidehunter";
+        private const string CommandoBodyKey = "RoR2/Base/Commando/CommandoBody.prefab";
+
+        internal static TidehunterConfig Cfg { get; private set; }
+        internal static ManualLogSource Log { get; private set; }
+        internal static GameObject BodyPrefab { get; private set; }
+
+        private void Awake()
+        {
+            Log = Logger;
+            Cfg = new TidehunterConfig(Config);
+            Log.LogInfo("Tidehunter config bound: " + Config.ConfigFilePath);
+            new Harmony(Guid).PatchAll(typeof(TidehunterPlugin).Assembly);
+            TidehunterAssets.Load();
+            TidehunterBuffs.Create();
+
+            GameObject commando = Addressables.LoadAssetAsync<GameObject>(CommandoBodyKey).WaitForCompletion();
+            if (!commando)
+            {
+                Log.LogError("The Commando body could not be loaded; Tidehunter was not registered.");
+                return;
+            }
+
+            GameObject prefab = commando.InstantiateClone("TidehunterBody", true);
+            CharacterBody body = prefab.GetComponent<CharacterBody>();
+            body.baseNameToken = "TIDEHUNTER_NAME";
+            body.subtitleNameToken = "TIDEHUNTER_SUBTITLE";
+            body.portraitIcon = TidehunterAssets.Portrait;
+            body.baseMaxHealth = Cfg.BaseHealth.Value;
+            body.levelMaxHealth = Cfg.LevelHealth.Value;
+            body.baseDamage = Cfg.BaseDamage.Value;
+            body.levelDamage = Cfg.LevelDamage.Value;
+            body.baseArmor = Cfg.BaseArmor.Value;
+            body.baseMoveSpeed = Cfg.BaseMoveSpeed.Value;
+            prefab.AddComponent<TidehunterBodyController>();
+            BodyPrefab = prefab;
+
+            if (TidehunterModelLoader.Install(prefab)) InstallSkins(prefab);
+            TidehunterSkills.Build(prefab);
+            TidehunterRelics.Build(prefab);
+            TidehunterTokens.Init();
+
+            CharacterModel model = prefab.GetComponentInChildren<CharacterModel>(true);
+            SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.cachedName = "Tidehunter";
+            survivor.bodyPrefab = prefab;
+            survivor.displayPrefab = model ? model.gameObject.InstantiateClone("TidehunterDisplay", false) : prefab;
+            survivor.displayNameToken = "TIDEHUNTER_NAME";
+            survivor.descriptionToken = "TIDEHUNTER_DESCRIPTION";
+            survivor.outroFlavorToken = "TIDEHUNTER_OUTRO_FLAVOR";
+            survivor.mainEndingEscapeFailureFlavorToken = "TIDEHUNTER_OUTRO_FAILURE";
+            survivor.desiredSortPosition = 100f;
+
+            ContentAddition.AddBody(prefab);
+            ContentAddition.AddSurvivorDef(survivor);
+            foreach (var skillDef in TidehunterSkills.SkillDefs) ContentAddition.AddSkillDef(skillDef);
+            foreach (var family in TidehunterSkills.SkillFamilies) ContentAddition.AddSkillFamily(family);
+            foreach (var stateType in TidehunterSkills.EntityStateTypes) ContentAddition.AddEntityState(stateType, out _);
+            ContentAddition.AddBuffDef(TidehunterBuffs.GushDebuff);
+            ContentAddition.AddBuffDef(TidehunterBuffs.SpeedBuff);
+            // The effects load their shaders inside the coroutine, so the load above is not held up by them.
+            StartCoroutine(TidehunterFx.Build());
+            Log.LogInfo("Tidehunter survivor registered.");
+        }
+
+        /// <summary>
+        /// Install removes Commando's skin controller, so the model gets a new one with the default skin and,
+        /// where the arcana model could be grafted, the arcana skin.
+        /// </summary>
+        private static void InstallSkins(GameObject prefab)
+        {
+            CharacterModel model = prefab.GetComponentInChildren<CharacterModel>(true);
+            SkinDef defaultSkin = ScriptableObject.CreateInstance<SkinDef>();
+            defaultSkin.name = "TidehunterDefaultSkin";
+            defaultSkin.nameToken = "TIDEHUNTER_SKIN_DEFAULT";
+            defaultSkin.icon = TidehunterAssets.PassiveIcon;
+            defaultSkin.rootObject = model.gameObject;
+            defaultSkin.baseSkins = new SkinDef[0];
+            defaultSkin.skinDefParams = ScriptableObject.CreateInstance<SkinDefParams>();
+            defaultSkin.skinDefParams.rendererInfos = model.baseRendererInfos;
+            defaultSkin.skinDefParams.meshReplacements = new SkinDefParams.MeshReplacement[0];
+
+            var skins = new List<SkinDef> { defaultSkin };
+            SkinDef arcana = TidehunterModelLoader.BuildArcanaSkin(model.gameObject, model, model.transform.Find(TidehunterModelLoader.RigName));
+            if (arcana) skins.Add(arcana);
+            model.gameObject.AddComponent<ModelSkinController>().skins = skins.ToArray();
+            Log.LogInfo("Tidehunter skins installed: " + skins.Count + " (arcana: " + TidehunterModelLoader.LastSkinSummary + ").");
+        }
+    }
+
     internal sealed class TidehunterConfig
     {
         public readonly ConfigEntry<float> BaseHealth, LevelHealth;

@@ -922,10 +922,13 @@ namespace TidehunterMod
                 }
 
                 // Every arcana bone must exist on the rig; otherwise the skin is refused.
+                // Bones nest under each other, so they are looked for in the whole rig, not only among its
+                // direct children.
+                Transform[] rigTransforms = rig.GetComponentsInChildren<Transform>(true);
                 Transform[] bones = new Transform[arcana.Bones.Length];
                 for (int i = 0; i < arcana.Bones.Length; i++)
                 {
-                    Transform transform = rig.Find(arcana.Bones[i].Name);
+                    Transform transform = Array.Find(rigTransforms, t => t.name == arcana.Bones[i].Name);
                     if (!transform)
                     {
                         LastSkinSummary = "missing bone " + arcana.Bones[i].Name;

@@ -26,6 +26,8 @@ namespace TidehunterMod
 
             Add("TIDEHUNTER_NAME", "Tidehunter", "Тайдхантер");
             Add("TIDEHUNTER_SUBTITLE", "The Leviathan", "Левиафан");
+            Add("TIDEHUNTER_SKIN_DEFAULT", "Default", "Стандартный");
+            Add("TIDEHUNTER_SKIN_ARCANA", "Arcana", "Аркана");
             // Lengths, radii and seconds are joined as raw floats. String concatenation formats
             // them with the current culture, so 2.5 may appear as "2,5".
             Add("TIDEHUNTER_DESCRIPTION",

@@ -104,7 +104,10 @@ namespace RoR2
         public Vector3 corePosition => transform.position + Vector3.up * coreHeight;
         public BuffDef[] activeBuffsList => _buffs.Where(b => b.Value > 0).Select(b => b.Key).ToArray();
 
-        private void Awake()
+        /// <summary>Stats stand from the start; Start takes them again once the spawn has applied the loadout.</summary>
+        private void Awake() => Start();
+
+        private void Start()
         {
             RecalculateStats();
             if (healthComponent) healthComponent.health = maxHealth;

@@ -294,6 +294,7 @@ namespace UnityEngine
                 }
                 else obj.destroyed = true;
             }
+            foreach (MonoBehaviour gone in Components.OfType<MonoBehaviour>().Where(b => b.destroyed && b.awoken).ToArray()) gone.Send("OnDestroy");
             Components.RemoveAll(c => c.destroyed);
         }
 
