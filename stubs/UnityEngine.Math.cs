@@ -114,6 +114,9 @@ namespace UnityEngine
             return new Quaternion((f.x + r.z) / t, (f.y + u.z) / t, 0.25f * t, (r.y - u.x) / t);
         }
 
+        public static float Angle(Quaternion a, Quaternion b)
+            => (float)Math.Acos(Math.Min(1f, Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w))) * 2f * Mathf.Rad2Deg;
+
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)

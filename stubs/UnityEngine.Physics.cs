@@ -88,7 +88,7 @@ namespace UnityEngine
     public static class Physics
     {
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
-            => World.LiveColliders().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+            => World.Live<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
                                                 && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)

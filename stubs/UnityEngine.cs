@@ -32,6 +32,9 @@ namespace UnityEngine
         /// <summary>Queued for the end of the step at which t seconds have passed.</summary>
         public static void Destroy(Object obj, float t) { if (obj) World.TimedDestroy.Add((obj, Time.time + t)); }
 
+        /// <summary>The live, not yet destroyed components of the type.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object => World.Live<T>();
+
         public static T Instantiate<T>(T original) where T : Object => (T)Cloner.Clone(original, true);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
@@ -246,7 +249,7 @@ namespace UnityEngine
             if (component is MonoBehaviour behaviour && behaviour.gameObject.IsLive) Wake(behaviour);
         }
 
-        internal static IEnumerable<Collider> LiveColliders() => Components.OfType<Collider>().Where(c => !c.destroyed && c.gameObject.IsLive);
+        internal static T[] Live<T>() => Components.Where(c => !c.destroyed && c.gameObject.IsLive).OfType<T>().ToArray();
 
         internal static void Wake(MonoBehaviour behaviour)
         {
@@ -276,6 +279,14 @@ namespace UnityEngine
         public static void Run(float seconds)
         {
             for (float elapsed = 0f; elapsed < seconds - 1e-4f; elapsed += Time.fixedDeltaTime) Step();
+        }
+
+        /// <summary>Destroys every live object, so that a test starts on an empty stage.</summary>
+        public static void Clear()
+        {
+            foreach (GameObject root in Components.Select(c => c.transform.root.gameObject).Where(g => !g.isPrefab).Distinct().ToArray())
+                Object.Destroy(root);
+            ApplyDestroys();
         }
 
         private static void ApplyDestroys()
