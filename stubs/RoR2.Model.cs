@@ -44,7 +44,7 @@ namespace RoR2
     public class SkinDefParams : ScriptableObject
     {
         [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
+        [Serializable] public struct GameObjectActivation { }
         [Serializable] public struct ProjectileGhostReplacement { }
         [Serializable] public struct MinionSkinReplacement { }
 
@@ -69,7 +69,6 @@ namespace RoR2
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        public int currentSkinIndex { get; private set; } = -1;
 
         /// <summary>
         /// Applies the skin's renderer materials and mesh replacements to this model. The skin names renderers
@@ -79,7 +78,6 @@ namespace RoR2
         {
             if (skinIndex < 0 || skinIndex >= skins.Length || !skins[skinIndex]) return;
             SkinDef skin = skins[skinIndex];
-            currentSkinIndex = skinIndex;
             SkinDefParams parameters = skin.skinDefParams;
             if (!parameters) return;
             foreach (CharacterModel.RendererInfo info in parameters.rendererInfos)

@@ -64,7 +64,6 @@ namespace RoR2
         /// <summary>The loadout's choice, else the family's default.</summary>
         public SkillDef skillDef => _chosen ? _chosen : _skillFamily ? _skillFamily.defaultSkillDef : null;
         public int maxStock => skillDef ? skillDef.baseMaxStock : 0;
-        public float cooldownRemaining => skillDef && stock < maxStock ? Math.Max(0f, skillDef.baseRechargeInterval - _rechargeStopwatch) : 0f;
 
         private void Awake() => stock = maxStock;
 

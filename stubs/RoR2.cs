@@ -58,7 +58,7 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isHidden;
+        public bool canStack, isDebuff;
         public Sprite iconSprite;
     }
 

@@ -18,7 +18,6 @@ namespace UnityEngine
     public abstract class Collider : Component
     {
         public bool enabled = true;
-        public bool isTrigger;
 
         /// <summary>The point of the collider nearest to the given one; a point inside is its own answer.</summary>
         public abstract Vector3 ClosestPoint(Vector3 point);
@@ -87,19 +86,18 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction triggers)
-            => World.Live<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
-                                                && !(c.isTrigger && triggers == QueryTriggerInteraction.Ignore));
+        private static IEnumerable<Collider> Candidates(int layerMask)
+            => World.Live<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0);
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, triggers).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
+            => Candidates(layerMask).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();
 
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, triggers).Where(c => BoxTouches(center, halfExtents, orientation, c)).ToArray();
+            => Candidates(layerMask).Where(c => BoxTouches(center, halfExtents, orientation, c)).ToArray();
 
         /// <summary>True where the segment crosses a collider on the mask's layers.</summary>
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction triggers = QueryTriggerInteraction.UseGlobal)
-            => Candidates(layerMask, triggers).Any(c => c.SegmentHits(start, end));
+            => Candidates(layerMask).Any(c => c.SegmentHits(start, end));
 
         internal static Vector3 ClosestOnBox(Vector3 center, Vector3 half, Quaternion rotation, Vector3 point)
         {

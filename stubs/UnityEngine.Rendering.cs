@@ -86,10 +86,9 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-            => new Sprite { texture = texture, rect = rect, name = texture ? texture.name : string.Empty };
+            => new Sprite { texture = texture, name = texture ? texture.name : string.Empty };
     }
 
     public sealed class Material : Object

@@ -158,8 +158,6 @@ namespace UnityEngine
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
         public Transform root => parentTransform ? parentTransform.root : this;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
 
         public Vector3 position
         {

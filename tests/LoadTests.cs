@@ -38,6 +38,7 @@ namespace TidehunterTests
             Assert.NotNull(locator.passiveSkill.icon);
             SkillFamily relics = Game.Relic(body).skillFamily;
             Assert.Equal(new[] { "No Relic", "Phase Boots", "Heart of Tarrasque" }, relics.variants.Select(v => Language.GetString(v.skillDef.skillNameToken)));
+            Assert.All(relics.variants, v => Assert.NotNull(v.skillDef.icon));
             Assert.All(TidehunterSkills.SkillFamilies, f => Assert.Contains(f, GameContent.skillFamilies));
             Assert.All(TidehunterSkills.EntityStateTypes, t => Assert.Contains(t, GameContent.entityStateTypes));
             Assert.Contains(TidehunterBuffs.GushDebuff, GameContent.buffDefs);
