@@ -28,6 +28,8 @@ internal static class Program
         GameObject commando = Addressables.LoadAssetAsync<GameObject>(GameContent.CommandoBodyKey).WaitForCompletion();
         var enemies = new[] { new Vector3(0f, 0f, 4f), new Vector3(0f, 0f, 12f), new Vector3(0f, 0f, -10f), new Vector3(20f, 0f, 20f), new Vector3(45f, 0f, 0f) }
             .Select(p => Stage.SpawnBody(commando, p, TeamIndex.Monster)).ToArray();
+        // Level 20 monsters live through every skill, so each hit shows.
+        foreach (CharacterBody enemy in enemies) enemy.level = 20f;
         World.Step();
         SkinnedMeshRenderer mesh = tidehunter.GetComponentsInChildren<SkinnedMeshRenderer>().First(r => r.enabled);
         Console.WriteLine($"Tidehunter: {tidehunter.maxHealth} max health, {tidehunter.damage} damage, {tidehunter.armor} armor, "
@@ -48,6 +50,5 @@ internal static class Program
                     + $"health {enemy.healthComponent.health:0.0}/{enemy.maxHealth}, buffs [{buffs}], stunned {stunned}");
             }
         }
-        Console.WriteLine($"Tidehunter after the kills: {tidehunter.maxHealth} max health.");
     }
 }

@@ -372,7 +372,7 @@ namespace UnityEngine
 
         private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
-            for (Type t = from.GetType(); t != null && t != typeof(MonoBehaviour) && t != typeof(Component) && t != typeof(object); t = t.BaseType)
+            for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
                 foreach (FieldInfo field in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (IsSerialized(field)) field.SetValue(to, Map(field.GetValue(from), map));
         }
