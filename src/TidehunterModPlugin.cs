@@ -23,7 +23,6 @@ namespace TidehunterMod
 
         internal static TidehunterConfig Cfg { get; private set; }
         internal static ManualLogSource Log { get; private set; }
-        internal static GameObject BodyPrefab { get; private set; }
 
         private void Awake()
         {
@@ -53,7 +52,6 @@ namespace TidehunterMod
             body.baseArmor = Cfg.BaseArmor.Value;
             body.baseMoveSpeed = Cfg.BaseMoveSpeed.Value;
             prefab.AddComponent<TidehunterBodyController>();
-            BodyPrefab = prefab;
 
             if (TidehunterModelLoader.Install(prefab)) InstallSkins(prefab);
             TidehunterSkills.Build(prefab);

@@ -35,7 +35,10 @@ namespace TidehunterTests
             World.Step();
         }
 
-        internal static CharacterBody Tidehunter(Loadout loadout = null) => Spawn(TidehunterPlugin.BodyPrefab, Vector3.zero, TeamIndex.Player, loadout);
+        /// <summary>The body that the latest load registered.</summary>
+        internal static GameObject Prefab => GameContent.survivorDefs.Last(s => s.cachedName == "Tidehunter").bodyPrefab;
+
+        internal static CharacterBody Tidehunter(Loadout loadout = null) => Spawn(Prefab, Vector3.zero, TeamIndex.Player, loadout);
 
         /// <summary>A Commando on the monster team with enough health to show every hit.</summary>
         internal static CharacterBody Enemy(float x, float z, float y = 0f, TeamIndex team = TeamIndex.Monster)

@@ -22,9 +22,9 @@ namespace TidehunterTests
             try { Game.Load(); }
             finally { Console.SetOut(console); }
 
-            GameObject prefab = TidehunterPlugin.BodyPrefab;
             SurvivorDef survivor = GameContent.survivorDefs.Last();
-            Assert.Same(prefab, survivor.bodyPrefab);
+            GameObject prefab = survivor.bodyPrefab;
+            Assert.Equal("TidehunterBody", prefab.name);
             Assert.Contains(prefab, GameContent.bodyPrefabs);
             Assert.Equal("Tidehunter", Language.GetString(survivor.displayNameToken));
             CharacterBody body = prefab.GetComponent<CharacterBody>();
@@ -63,7 +63,7 @@ namespace TidehunterTests
             File.WriteAllText(Game.ConfigFile, cfg);
             Game.Load(keepConfig: true);
 
-            Assert.Equal(250f, TidehunterPlugin.BodyPrefab.GetComponent<CharacterBody>().baseMaxHealth);
+            Assert.Equal(250f, Game.Prefab.GetComponent<CharacterBody>().baseMaxHealth);
             Assert.Equal(3f, TidehunterPlugin.Cfg.BootsMoveSpeed.Value);
             Assert.Contains("MoveSpeedBonus = 3", File.ReadAllText(Game.ConfigFile));
             CharacterBody tidehunter = Game.Tidehunter(Game.WithRelic(1));
