@@ -59,8 +59,6 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         public Transform transform { get; }
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
