@@ -21,10 +21,11 @@ internal static class Program
         Console.WriteLine("ru: " + Language.GetString(survivor.displayNameToken) + ", " + Language.GetString("TIDEHUNTER_SUBTITLE"));
         Language.currentLanguageName = "en";
 
-        // The loadout: Phase Boots in the relic slot and the arcana skin.
-        var loadout = new Loadout { skinIndex = 1 };
-        loadout.skillVariants["TidehunterRelic"] = 1;
-        CharacterBody tidehunter = Stage.SpawnBody(survivor.bodyPrefab, Vector3.zero, TeamIndex.Player, loadout);
+        // The player's master, with Phase Boots in the relic slot and the arcana skin, spawns his body.
+        var master = new GameObject("PlayerMaster").AddComponent<CharacterMaster>();
+        (master.bodyPrefab, master.teamIndex, master.loadout.skinIndex) = (survivor.bodyPrefab, TeamIndex.Player, 1);
+        master.loadout.skillVariants["TidehunterRelic"] = 1;
+        CharacterBody tidehunter = master.SpawnBody(Vector3.zero);
         GameObject commando = Addressables.LoadAssetAsync<GameObject>(GameContent.CommandoBodyKey).WaitForCompletion();
         var enemies = new[] { new Vector3(0f, 0f, 4f), new Vector3(0f, 0f, 12f), new Vector3(0f, 0f, -10f), new Vector3(20f, 0f, 20f), new Vector3(45f, 0f, 0f) }
             .Select(p => Stage.SpawnBody(commando, p, TeamIndex.Monster)).ToArray();

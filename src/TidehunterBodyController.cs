@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using RoR2;
@@ -17,9 +18,24 @@ namespace TidehunterMod
 
         private CharacterBody _body;
         private float _damageSum;
+        private float _ownKillBonus;
 
-        /// <summary>Max health gained from kills; TidehunterStatsPatch adds it on every recalculation.</summary>
-        internal float KillHealthBonus { get; private set; }
+        /// <summary>Kill bonuses kept for each master, so the body that it spawns again at the next stage starts with them.</summary>
+        private static readonly Dictionary<CharacterMaster, float> MasterKillBonus = new Dictionary<CharacterMaster, float>();
+
+        /// <summary>
+        /// Max health gained from kills, kept by the body's master, or by the body itself when it has none;
+        /// TidehunterStatsPatch adds it on every recalculation.
+        /// </summary>
+        internal float KillHealthBonus
+        {
+            get => !_body || !_body.master ? _ownKillBonus : MasterKillBonus.TryGetValue(_body.master, out float bonus) ? bonus : 0f;
+            private set
+            {
+                if (_body && _body.master) MasterKillBonus[_body.master] = value;
+                else _ownKillBonus = value;
+            }
+        }
 
         private void Awake()
         {

@@ -42,8 +42,8 @@ namespace RoR2
 
     public static class Stage
     {
-        /// <summary>A live copy of the body prefab on the team, with the loadout's skill variants and skin.</summary>
-        public static CharacterBody SpawnBody(GameObject bodyPrefab, Vector3 position, TeamIndex team, Loadout loadout = null)
+        /// <summary>A live copy of the body prefab on the team, with the loadout's skill variants and skin, and its master if any.</summary>
+        public static CharacterBody SpawnBody(GameObject bodyPrefab, Vector3 position, TeamIndex team, Loadout loadout = null, CharacterMaster master = null)
         {
             GameObject copy = UnityEngine.Object.Instantiate(bodyPrefab, position, Quaternion.identity);
             copy.GetComponent<TeamComponent>().teamIndex = team;
@@ -53,7 +53,9 @@ namespace RoR2
                 if (slot && loadout.skillVariants.TryGetValue(slot.skillName ?? string.Empty, out int variant)) slot.SetLoadoutVariant(variant);
             ModelSkinController skins = copy.GetComponentInChildren<ModelSkinController>();
             if (skins) skins.ApplySkin(loadout.skinIndex);
-            return copy.GetComponent<CharacterBody>();
+            CharacterBody body = copy.GetComponent<CharacterBody>();
+            body.master = master;
+            return body;
         }
     }
 

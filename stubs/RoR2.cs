@@ -1,5 +1,5 @@
 // Stand-in for the game's characters and combat (RoR2): bodies and their stats and buffs, health and damage,
-// teams, hurtboxes, layers, stuns and the global events, computed for real.
+// teams, the master that outlives a body, hurtboxes, layers, stuns and the global events, computed for real.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -91,6 +91,8 @@ namespace RoR2
         private readonly List<(BuffDef buff, float until)> _timedBuffs = new List<(BuffDef, float)>();
         private readonly System.Random _critRoll = new System.Random();
 
+        /// <summary>The master that spawned the body; none for a body spawned on its own.</summary>
+        public CharacterMaster master { get; internal set; }
         public float maxHealth { get; private set; }
         public float damage { get; private set; }
         public float armor { get; private set; }
@@ -169,6 +171,16 @@ namespace RoR2
                 RemoveBuff(timed.buff);
             }
         }
+    }
+
+    /// <summary>The player's side that outlives a body: at each stage it spawns the body again from the prefab.</summary>
+    public class CharacterMaster : MonoBehaviour
+    {
+        public GameObject bodyPrefab;
+        public TeamIndex teamIndex;
+        public Loadout loadout = new Loadout();
+
+        public CharacterBody SpawnBody(Vector3 position) => Stage.SpawnBody(bodyPrefab, position, teamIndex, loadout, this);
     }
 
     public class HealthComponent : MonoBehaviour

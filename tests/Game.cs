@@ -38,6 +38,14 @@ namespace TidehunterTests
         /// <summary>The body that the latest load registered.</summary>
         internal static GameObject Prefab => GameContent.survivorDefs.Last(s => s.cachedName == "Tidehunter").bodyPrefab;
 
+        /// <summary>A player's master, whose body is Tidehunter.</summary>
+        internal static CharacterMaster Master()
+        {
+            var master = new GameObject("TidehunterMaster").AddComponent<CharacterMaster>();
+            (master.bodyPrefab, master.teamIndex) = (Prefab, TeamIndex.Player);
+            return master;
+        }
+
         internal static CharacterBody Tidehunter(Loadout loadout = null) => Spawn(Prefab, Vector3.zero, TeamIndex.Player, loadout);
 
         /// <summary>A Commando on the monster team with enough health to show every hit.</summary>

@@ -48,9 +48,10 @@ namespace TidehunterTests
         }
 
         [Fact]
-        public void EachKill_RaisesHisMaxHealth_TwiceWithTheHeart_AndAnotherBodysKillGivesNothing()
+        public void EachKill_RaisesHisMaxHealth_TwiceWithTheHeart_KeptByHisMaster_AndAnotherBodysKillGivesNothing()
         {
-            CharacterBody plain = Game.Tidehunter(), hearted = Game.Tidehunter(Game.WithRelic(2));
+            CharacterMaster master = Game.Master(), other = Game.Master();
+            CharacterBody plain = master.SpawnBody(Vector3.zero), hearted = Game.Tidehunter(Game.WithRelic(2));
             Game.Hit(Game.Enemy(30f, 0f), 5000f, plain);
             Game.Hit(Game.Enemy(-30f, 0f), 5000f, hearted);
             Game.Hit(Game.Enemy(0f, 30f), 5000f, Game.Enemy(0f, -30f));
@@ -59,6 +60,12 @@ namespace TidehunterTests
             Assert.Equal(190f, hearted.maxHealth);
             World.Run(1f);
             Assert.Equal(185f, plain.maxHealth);
+
+            // The next stage: each master spawns the body again from the prefab.
+            CharacterBody again = master.SpawnBody(Vector3.zero), fresh = other.SpawnBody(Vector3.zero);
+            World.Step();
+            Assert.Equal((185f, 185f), (again.maxHealth, again.healthComponent.health));
+            Assert.Equal(180f, fresh.maxHealth);
         }
 
         [Fact]
