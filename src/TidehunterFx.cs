@@ -41,7 +41,7 @@ namespace TidehunterMod
             {
                 var standardShader = LoadShader(ShaderKey, "HGStandard");
                 // The transparent variant is preferred, with the standard shader as the fallback.
-                var shader = LoadShader(TransparentShaderKey, "HGStandardTransparent") ?? standardShader;
+                var shader = LoadShader(TransparentShaderKey, "HGStandardTransparent", standardShader);
                 if (shader)
                 {
                     _water = CreateMaterial(shader, LoadArt("water_wave.png"), new Color(0.55f, 0.92f, 1.00f), "TidehunterWaterFX", Vector2.one);
@@ -86,7 +86,7 @@ namespace TidehunterMod
             return material.mainTexture ? material.mainTexture.name : "noTex";
         }
 
-        private static Shader LoadShader(string key, string label)
+        private static Shader LoadShader(string key, string label, Shader fallback = null)
         {
             try
             {
@@ -101,8 +101,8 @@ namespace TidehunterMod
             {
                 TidehunterPlugin.Log.LogWarning("Tidehunter " + label + " shader load failed: " + error.Message);
             }
-            // Built-in shaders are the fallback; this returns null if none of them exist.
-            return TryFind("Standard") ?? TryFind("Unlit/Color") ?? TryFind("Sprites/Default");
+            // The given shader, else the built-in ones, are the fallback; this returns null if none of them exist.
+            return fallback ? fallback : TryFind("Standard") ?? TryFind("Unlit/Color") ?? TryFind("Sprites/Default");
         }
 
         private static Shader TryFind(string name)

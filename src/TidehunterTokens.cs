@@ -124,7 +124,7 @@ namespace TidehunterMod
             Add("TIDEHUNTER_SCALING_NAME", "Leviathan's Reach", "Хватка Левиафана");
             // The health step is shown rounded to a whole number, so 150.4 appears as 150.
             int stepHp = Mathf.RoundToInt(cfg.HealthPerRadiusStep.Value);
-            int stepRadius = Mathf.RoundToInt(cfg.RadiusPerStep.Value);
+            float stepRadius = cfg.RadiusPerStep.Value;
             Add("TIDEHUNTER_SCALING_DESC",
                 "Every " + stepHp + " max health permanently adds +" + stepRadius
                 + "m to the radius of Cleave, Gush, Anchor Smash and Ravage.",
