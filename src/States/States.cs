@@ -71,9 +71,9 @@ namespace TidehunterMod.States
         {
             base.OnEnter();
             // Attack speed is floored at 0.35, so a cast lasts at most about 1.43 s.
-            _duration = 0.50f / Mathf.Max(0.35f, attackSpeedStat);
+            _duration = BaseDuration / Mathf.Max(0.35f, attackSpeedStat);
             TidehunterModelAnimator.PlaySkill(base.characterBody, "gush", _duration);
-            TidehunterAudio.Play("gush.wav", base.transform.position, 1f, TidehunterAudio.Channel.Skill);
+            TidehunterAudio.Play(TidehunterFx.GushSound, base.transform.position, 1f, TidehunterAudio.Channel.Skill);
             StartAimMode(base.GetAimRay(), 3f, false);
         }
 
@@ -127,7 +127,7 @@ namespace TidehunterMod.States
             // Anchor Smash and Ravage use fixed durations that attack speed does not change. This
             // hit lands at 0.42 × 0.58 ≈ 0.24 s.
             TidehunterModelAnimator.PlaySkill(base.characterBody, "anchor", BaseDuration);
-            TidehunterAudio.Play("anchor.wav", base.transform.position, 1f, TidehunterAudio.Channel.Skill);
+            TidehunterAudio.Play(TidehunterFx.AnchorSound, base.transform.position, 1f, TidehunterAudio.Channel.Skill);
             StartAimMode(base.GetAimRay(), 2f, false);
         }
 
@@ -168,7 +168,7 @@ namespace TidehunterMod.States
         {
             base.OnEnter();
             TidehunterModelAnimator.PlaySkill(base.characterBody, "ravage", BaseDuration);
-            TidehunterAudio.Play("ravage.wav", base.transform.position, 1f, TidehunterAudio.Channel.Skill);
+            TidehunterAudio.Play(TidehunterFx.RavageSound, base.transform.position, 1f, TidehunterAudio.Channel.Skill);
             StartAimMode(base.GetAimRay(), 3f, false);
         }
 
