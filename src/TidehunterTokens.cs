@@ -131,10 +131,9 @@ namespace TidehunterMod
                 "Каждые " + stepHp + " максимального здоровья навсегда добавляют +" + stepRadius
                 + "м к радиусам Разреза, Потока, Удара якорем и Разрушения.");
 
-            // Must equal TidehunterRelics.TitleToken. The relic name and description tokens below
-            // follow the "TIDEHUNTER_RELIC_" + token + "_NAME"/"_DESC" pattern from
-            // TidehunterRelics.Create.
-            Add("TIDEHUNTER_RELIC_TITLE", "Exclusive Relic", "Эксклюзивная реликвия");
+            // The relic name and description tokens below follow the "TIDEHUNTER_RELIC_" + token +
+            // "_NAME"/"_DESC" pattern from TidehunterRelics.Create.
+            Add(TidehunterRelics.TitleToken, "Exclusive Relic", "Эксклюзивная реликвия");
             int bootsSpeedPct = Mathf.RoundToInt(cfg.BootsMoveSpeed.Value * 100f);
             int bootsArmor = Mathf.RoundToInt(cfg.BootsArmor.Value);
             int heartRegenPct = Mathf.RoundToInt(cfg.HeartRegenFraction.Value * 100f);
