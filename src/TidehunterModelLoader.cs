@@ -384,15 +384,15 @@ namespace TidehunterMod
                         continue;
                     }
 
-                    SkinDefParams large = skin.skinDefParams;
-                    if (large == null || large.rendererInfos == null)
+                    SkinDefParams skinParams = skin.skinDefParams;
+                    if (skinParams == null || skinParams.rendererInfos == null)
                     {
                         continue;
                     }
 
-                    for (int j = 0; j < large.rendererInfos.Length; j++)
+                    for (int j = 0; j < skinParams.rendererInfos.Length; j++)
                     {
-                        Material candidate = large.rendererInfos[j].defaultMaterial;
+                        Material candidate = skinParams.rendererInfos[j].defaultMaterial;
                         int score = ScoreMaterial(candidate, false);
                         if (score > bestScore)
                         {
@@ -561,12 +561,11 @@ namespace TidehunterMod
                     }
                 }
 
-                Transform body_ = prefab.transform;
                 TidehunterPlugin.Log.LogInfo(
                     "Tidehunter rig placement: localY=" + rig.localPosition.y.ToString("0.000") +
                     ", worldFeet=" + min.ToString("0.000") +
                     ", worldHead=" + max.ToString("0.000") +
-                    ", bodyY=" + body_.position.y.ToString("0.000") +
+                    ", bodyY=" + prefab.transform.position.y.ToString("0.000") +
                     ", modelLocalY=" + characterModel.transform.localPosition.y.ToString("0.000") +
                     ", meshHeight=" + (max - min).ToString("0.000") + ".");
             }
@@ -786,8 +785,8 @@ namespace TidehunterMod
                 }
             }
 
-            float inverseHeight = maxY - minY;
-            float scale = inverseHeight > 0.001f ? TargetHeight / inverseHeight : 1f;
+            float height = maxY - minY;
+            float scale = height > 0.001f ? TargetHeight / height : 1f;
 
             int layer = modelTransform.gameObject.layer;
             GameObject rigObject = new GameObject(RigName);
@@ -829,9 +828,9 @@ namespace TidehunterMod
                 bindposes[i] = bone.InverseBind;
             }
 
-            for (int pass = 0; pass < data.Parts.Length; pass++)
+            for (int i = 0; i < data.Parts.Length; i++)
             {
-                TidehunterModelData.Part part = data.Parts[pass];
+                TidehunterModelData.Part part = data.Parts[i];
                 if (part == null || part.Positions == null || part.Positions.Length == 0)
                 {
                     continue;
