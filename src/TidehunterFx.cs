@@ -236,10 +236,10 @@ namespace TidehunterMod
             if (TidehunterPlugin.Cfg.HealthRadiusAppliesToPrimary.Value)
             {
                 // The floor of 0.5 keeps the divisor above zero whatever the config holds.
-                float importedRange = Mathf.Max(0.5f, TidehunterPlugin.Cfg.PrimaryRange.Value);
+                float baseRange = Mathf.Max(0.5f, TidehunterPlugin.Cfg.PrimaryRange.Value);
                 // The scale never drops below 1, so the health radius can only enlarge the arc; a
                 // range of 4 with a radius of 6 gives 1.5.
-                scale = Mathf.Max(1f, TidehunterScaling.Radius(body, importedRange) / importedRange);
+                scale = Mathf.Max(1f, TidehunterScaling.Radius(body, baseRange) / baseRange);
             }
             for (int face = 0; face < 2; face++)
             {
